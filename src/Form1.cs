@@ -27,6 +27,7 @@ namespace ZeroSeg
 			if (disposing && this.components != null)
 			{
 				this.components.Dispose();
+				this.notifyIcon1.Dispose();
 			}
 			base.Dispose(disposing);
 		}

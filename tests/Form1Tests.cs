@@ -1,0 +1,121 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ZeroSeg
+{
+	public class Form1Tests
+	{
+		private static readonly string StandIn = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "OneSegPc");
+
+		private static Process Start(string file, string arguments = "")
+		{
+			return Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false });
+		}
+
+		private static void End(Process process)
+		{
+			if (!process.HasExited)
+			{
+				process.Kill();
+			}
+			process.WaitForExit();
+		}
+
+		// Lets the form's timer tick, as Application.Run would.
+		private static void Pump(int milliseconds)
+		{
+			Stopwatch watch = Stopwatch.StartNew();
+			while (watch.ElapsedMilliseconds < milliseconds)
+			{
+				Application.DoEvents();
+				Thread.Sleep(20);
+			}
+		}
+
+		private static NotifyIcon Tray(Form1 form)
+		{
+			return (NotifyIcon)typeof(Form1).GetField("notifyIcon1", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+		}
+
+		private static int IndexOf(ListBox list, Process process)
+		{
+			return list.Items.Cast<object>().ToList().FindIndex(i => i.ToString().StartsWith(process.Id + ": OneSegPc, HandleCount = "));
+		}
+
+		[Fact]
+		public void ListsEachViewerAndKeepsTheSelection()
+		{
+			Process first = Start(StandIn);
+			Process second = Start(StandIn);
+			try
+			{
+				using (Form1 form = new Form1())
+				{
+					ListBox list = (ListBox)form.Controls["listBox1"];
+					Label label = (Label)form.Controls["label1"];
+					Assert.Equal("ZERO SEG CLIP", form.Text);
+					Assert.Equal("ZERO SEG CLIP", Tray(form).Text);
+					Assert.True(IndexOf(list, first) >= 0);
+					list.SelectedIndex = IndexOf(list, second);
+					Pump(1200);
+					Assert.Equal(IndexOf(list, second), list.SelectedIndex);
+					Assert.Contains("ProcessId: " + second.Id + Environment.NewLine, label.Text);
+					Assert.Contains("MainModule: " + StandIn + Environment.NewLine, label.Text);
+					End(second);
+					Pump(1200);
+					Assert.Equal(-1, IndexOf(list, second));
+					Assert.Equal(0, list.SelectedIndex);
+					End(first);
+					Pump(1200);
+					Assert.Empty(list.Items);
+					Assert.Equal("", label.Text);
+					Assert.False(form.Controls["button1"].Enabled);
+				}
+			}
+			finally
+			{
+				End(first);
+				End(second);
+			}
+		}
+
+		[Fact]
+		public void LeftClickOnTheTrayTogglesTheWindow()
+		{
+			using (Form1 form = new Form1())
+			{
+				form.Show();
+				MethodInfo onMouseUp = typeof(NotifyIcon).GetMethod("OnMouseUp", BindingFlags.Instance | BindingFlags.NonPublic);
+				Action<MouseButtons> click = button => onMouseUp.Invoke(Tray(form), new object[] { new MouseEventArgs(button, 1, 0, 0, 0) });
+				click(MouseButtons.Left);
+				Assert.False(form.Visible);
+				click(MouseButtons.Right);
+				Assert.False(form.Visible);
+				click(MouseButtons.Left);
+				Assert.True(form.Visible);
+				Assert.True(form.ShowInTaskbar);
+				Assert.Equal(FormWindowState.Normal, form.WindowState);
+			}
+		}
+
+		[Fact]
+		public void ExitMenuClosesTheFormAndItsTrayIcon()
+		{
+			Form1 form = new Form1();
+			form.Show();
+			bool trayDisposed = false;
+			Tray(form).Disposed += (sender, e) => trayDisposed = true;
+			Tray(form).ContextMenuStrip.Items["ExitMenu"].PerformClick();
+			Assert.True(form.IsDisposed);
+			Assert.True(trayDisposed);
+		}
+	}
+}
