@@ -109,7 +109,7 @@ namespace ZeroSeg
 			// The timer is stopped while the tick runs, so a slow process scan or a restart cannot
 			// overlap the next tick; it is re-enabled at the end on both branches.
 			this.timer1.Enabled = false;
-			Process[] processes = Process.GetProcesses();
+			Process[] processes = Process.GetProcessesByName("OneSegPc");
 			Process[] array = (from p in processes
 			where p.ProcessName == "OneSegPc"
 			select p).ToArray<Process>();
@@ -240,8 +240,8 @@ namespace ZeroSeg
 			{
 				lock (this.o_notifyIcon1_Click)
 				{
-					base.Visible = !base.Visible;
 					base.ShowInTaskbar = true;
+					base.Visible = !base.Visible;
 					base.WindowState = (base.Visible ? FormWindowState.Normal : FormWindowState.Minimized);
 				}
 			}

@@ -88,6 +88,27 @@ namespace ZeroSeg
 		}
 
 		[Fact]
+		public void WatchOutlivesOtherProcessesEnding()
+		{
+			Process loop = Start("/bin/sh", "-c \"while :; do /bin/true; done\"");
+			try
+			{
+				using (Form1 form = new Form1())
+				{
+					MethodInfo tick = typeof(Form1).GetMethod("timer1_Tick", BindingFlags.Instance | BindingFlags.NonPublic);
+					for (int i = 0; i < 100; i++)
+					{
+						tick.Invoke(form, new object[] { null, EventArgs.Empty });
+					}
+				}
+			}
+			finally
+			{
+				End(loop);
+			}
+		}
+
+		[Fact]
 		public void LeftClickOnTheTrayTogglesTheWindow()
 		{
 			using (Form1 form = new Form1())
@@ -96,7 +117,9 @@ namespace ZeroSeg
 				MethodInfo onMouseUp = typeof(NotifyIcon).GetMethod("OnMouseUp", BindingFlags.Instance | BindingFlags.NonPublic);
 				Action<MouseButtons> click = button => onMouseUp.Invoke(Tray(form), new object[] { new MouseEventArgs(button, 1, 0, 0, 0) });
 				click(MouseButtons.Left);
+				Pump(500);
 				Assert.False(form.Visible);
+				Assert.Equal(FormWindowState.Minimized, form.WindowState);
 				click(MouseButtons.Right);
 				Assert.False(form.Visible);
 				click(MouseButtons.Left);
