@@ -50,6 +50,21 @@ namespace ZeroSeg
 			return list.Items.Cast<object>().ToList().FindIndex(i => i.ToString().StartsWith(process.Id + ": OneSegPc, HandleCount = "));
 		}
 
+		private static int[] Ids()
+		{
+			return Process.GetProcessesByName("OneSegPc").Select(p => p.Id).ToArray();
+		}
+
+		// Opens Form1 as Application.Run does and selects the given viewer in its list.
+		private static Form1 Open(Process viewer)
+		{
+			Form1 form = new Form1();
+			form.Show();
+			ListBox list = (ListBox)form.Controls["listBox1"];
+			list.SelectedIndex = IndexOf(list, viewer);
+			return form;
+		}
+
 		[Fact]
 		public void ListsEachViewerAndKeepsTheSelection()
 		{
@@ -57,14 +72,13 @@ namespace ZeroSeg
 			Process second = Start(StandIn);
 			try
 			{
-				using (Form1 form = new Form1())
+				using (Form1 form = Open(second))
 				{
 					ListBox list = (ListBox)form.Controls["listBox1"];
 					Label label = (Label)form.Controls["label1"];
 					Assert.Equal("ZERO SEG CLIP", form.Text);
 					Assert.Equal("ZERO SEG CLIP", Tray(form).Text);
 					Assert.True(IndexOf(list, first) >= 0);
-					list.SelectedIndex = IndexOf(list, second);
 					Pump(1200);
 					Assert.Equal(IndexOf(list, second), list.SelectedIndex);
 					Assert.Contains("ProcessId: " + second.Id + Environment.NewLine, label.Text);
@@ -84,6 +98,55 @@ namespace ZeroSeg
 			{
 				End(first);
 				End(second);
+			}
+		}
+
+		[Fact]
+		public void ButtonRestartsTheSelectedViewer()
+		{
+			Process viewer = Start(StandIn);
+			Process[] restarted = new Process[0];
+			try
+			{
+				using (Form1 form = Open(viewer))
+				{
+					int[] before = Ids();
+					((Button)form.Controls["button1"]).PerformClick();
+					restarted = Process.GetProcessesByName("OneSegPc").Where(p => !before.Contains(p.Id)).ToArray();
+					Assert.True(viewer.HasExited);
+					Assert.Equal(StandIn, Assert.Single(restarted).MainModule.FileName);
+				}
+			}
+			finally
+			{
+				End(viewer);
+				Array.ForEach(restarted, End);
+			}
+		}
+
+		[Fact]
+		public void FailedRestartShowsTheBalloon()
+		{
+			int[] before = Ids();
+			// The parent does not reap the killed viewer, so it never seems to exit.
+			Process parent = Start("/bin/sh", "-c \"'" + StandIn + "' & exec sleep 30\"");
+			int[] viewer = new int[0];
+			try
+			{
+				Assert.True(SpinWait.SpinUntil(() => (viewer = Ids().Except(before).ToArray()).Length > 0, 5000));
+				using (Form1 form = Open(Process.GetProcessById(viewer[0])))
+				{
+					Stopwatch watch = Stopwatch.StartNew();
+					((Button)form.Controls["button1"]).PerformClick();
+					Assert.InRange(watch.ElapsedMilliseconds, 4000, 8000);
+					Assert.Equal(viewer, Ids().Except(before));
+					Assert.Equal("再起動失敗" + Environment.NewLine + "デバイスを抜いて再挿入頼むっす", Tray(form).BalloonTipText);
+				}
+			}
+			finally
+			{
+				End(parent);
+				SpinWait.SpinUntil(() => !Ids().Intersect(viewer).Any(), 30000);
 			}
 		}
 
