@@ -107,73 +107,79 @@ namespace ZeroSeg
 		private void timer1_Tick(object sender, EventArgs e)
 		{
 			// The timer is stopped while the tick runs, so a slow process scan or a restart cannot
-			// overlap the next tick; it is re-enabled at the end on both branches.
+			// overlap the next tick; it is re-enabled in the finally block, also when the tick throws.
 			this.timer1.Enabled = false;
-			Process[] processes = Process.GetProcessesByName("OneSegPc");
-			Process[] array = (from p in processes
-			where p.ProcessName == "OneSegPc"
-			select p).ToArray<Process>();
-			if (array.Count<Process>() > 0)
+			try
 			{
-				// The selection is remembered by process id, the text before the first ':', so it
-				// survives the list being rebuilt below.
-				string selected = (this.listBox1.SelectedIndex >= 0) ? this.listBox1.SelectedItem.ToString().Split(new char[]
+				Process[] processes = Process.GetProcessesByName("OneSegPc");
+				Process[] array = (from p in processes
+				where p.ProcessName == "OneSegPc"
+				select p).ToArray<Process>();
+				if (array.Count<Process>() > 0)
 				{
-					':'
-				})[0] : null;
-				this.listBox1.Items.Clear();
-				foreach (Process process in array)
-				{
-					this.listBox1.Items.Add(process.Id.ToString() + ": " + process.ProcessName + ", HandleCount = " + process.HandleCount.ToString());
-				}
-				int num = 0;
-				int num2 = -1;
-				foreach (object obj2 in this.listBox1.Items)
-				{
-					if (obj2.ToString().Split(new char[]
+					// The selection is remembered by process id, the text before the first ':', so it
+					// survives the list being rebuilt below.
+					string selected = (this.listBox1.SelectedIndex >= 0) ? this.listBox1.SelectedItem.ToString().Split(new char[]
 					{
 						':'
-					})[0] == selected)
+					})[0] : null;
+					this.listBox1.Items.Clear();
+					foreach (Process process in array)
 					{
-						num2 = num;
+						this.listBox1.Items.Add(process.Id.ToString() + ": " + process.ProcessName + ", HandleCount = " + process.HandleCount.ToString());
 					}
-					num++;
-				}
-				if (num2 >= 0)
-				{
-					this.listBox1.SelectedIndex = num2;
-				}
-				else if (this.listBox1.Items.Count > 0)
-				{
-					this.listBox1.SelectedIndex = 0;
-				}
-				// Only the first process whose id matches the selected item is shown; the break
-				// ends the loop after it.
-				foreach (Process process2 in from p in array
-				where p.Id.ToString() == this.listBox1.SelectedItem.ToString().Split(new char[]
-				{
-					':'
-				})[0]
-				select p)
-				{
-					this.label1.Text = ((process2.HandleCount > 9500) ? ("＜＜そろそろ再起動しますよ＞＞" + Environment.NewLine) : "") + "ProcessId: " + process2.Id.ToString() + Environment.NewLine + "ProcessName: " + process2.ProcessName + Environment.NewLine + "MainModule: " + process2.MainModule.FileName + Environment.NewLine + "HandleCount: " + process2.HandleCount.ToString() + Environment.NewLine + "PrivateMemory: " + process2.PrivateMemorySize64.ToString() + Environment.NewLine + "VirtualMemory: " + process2.VirtualMemorySize64.ToString() + Environment.NewLine;
-					// Above 10000 handles the selected process is restarted automatically; the
-					// label warns earlier, from 9501.
-					if (process2.HandleCount > 10000)
+					int num = 0;
+					int num2 = -1;
+					foreach (object obj2 in this.listBox1.Items)
 					{
-						this.button1_Click(sender, e);
+						if (obj2.ToString().Split(new char[]
+						{
+							':'
+						})[0] == selected)
+						{
+							num2 = num;
+						}
+						num++;
 					}
-					break;
+					if (num2 >= 0)
+					{
+						this.listBox1.SelectedIndex = num2;
+					}
+					else if (this.listBox1.Items.Count > 0)
+					{
+						this.listBox1.SelectedIndex = 0;
+					}
+					// Only the first process whose id matches the selected item is shown; the break
+					// ends the loop after it.
+					foreach (Process process2 in from p in array
+					where p.Id.ToString() == this.listBox1.SelectedItem.ToString().Split(new char[]
+					{
+						':'
+					})[0]
+					select p)
+					{
+						this.label1.Text = ((process2.HandleCount > 9500) ? ("＜＜そろそろ再起動しますよ＞＞" + Environment.NewLine) : "") + "ProcessId: " + process2.Id.ToString() + Environment.NewLine + "ProcessName: " + process2.ProcessName + Environment.NewLine + "MainModule: " + process2.MainModule.FileName + Environment.NewLine + "HandleCount: " + process2.HandleCount.ToString() + Environment.NewLine + "PrivateMemory: " + process2.PrivateMemorySize64.ToString() + Environment.NewLine + "VirtualMemory: " + process2.VirtualMemorySize64.ToString() + Environment.NewLine;
+						// Above 10000 handles the selected process is restarted automatically; the
+						// label warns earlier, from 9501.
+						if (process2.HandleCount > 10000)
+						{
+							this.button1_Click(sender, e);
+						}
+						break;
+					}
+					this.button1.Enabled = true;
 				}
-				this.button1.Enabled = true;
+				else
+				{
+					this.listBox1.Items.Clear();
+					this.label1.Text = "";
+					this.button1.Enabled = false;
+				}
 			}
-			else
+			finally
 			{
-				this.listBox1.Items.Clear();
-				this.label1.Text = "";
-				this.button1.Enabled = false;
+				this.timer1.Enabled = true;
 			}
-			this.timer1.Enabled = true;
 		}
 
 		private void button1_Click(object sender, EventArgs e)
