@@ -112,10 +112,10 @@ namespace ZeroSeg
 			try
 			{
 				Process[] processes = Process.GetProcessesByName("OneSegPc");
-				Process[] array = (from p in processes
+				Process[] viewers = (from p in processes
 				where p.ProcessName == "OneSegPc"
 				select p).ToArray<Process>();
-				if (array.Count<Process>() > 0)
+				if (viewers.Count<Process>() > 0)
 				{
 					// The selection is remembered by process id, the text before the first ':', so it
 					// survives the list being rebuilt below.
@@ -124,26 +124,26 @@ namespace ZeroSeg
 						':'
 					})[0] : null;
 					this.listBox1.Items.Clear();
-					foreach (Process process in array)
+					foreach (Process process in viewers)
 					{
 						this.listBox1.Items.Add(process.Id.ToString() + ": " + process.ProcessName + ", HandleCount = " + process.HandleCount.ToString());
 					}
-					int num = 0;
-					int num2 = -1;
-					foreach (object obj2 in this.listBox1.Items)
+					int index = 0;
+					int selectedIndex = -1;
+					foreach (object item in this.listBox1.Items)
 					{
-						if (obj2.ToString().Split(new char[]
+						if (item.ToString().Split(new char[]
 						{
 							':'
 						})[0] == selected)
 						{
-							num2 = num;
+							selectedIndex = index;
 						}
-						num++;
+						index++;
 					}
-					if (num2 >= 0)
+					if (selectedIndex >= 0)
 					{
-						this.listBox1.SelectedIndex = num2;
+						this.listBox1.SelectedIndex = selectedIndex;
 					}
 					else if (this.listBox1.Items.Count > 0)
 					{
@@ -151,17 +151,17 @@ namespace ZeroSeg
 					}
 					// Only the first process whose id matches the selected item is shown; the break
 					// ends the loop after it.
-					foreach (Process process2 in from p in array
+					foreach (Process selectedProcess in from p in viewers
 					where p.Id.ToString() == this.listBox1.SelectedItem.ToString().Split(new char[]
 					{
 						':'
 					})[0]
 					select p)
 					{
-						this.label1.Text = ((process2.HandleCount > 9500) ? ("＜＜そろそろ再起動しますよ＞＞" + Environment.NewLine) : "") + "ProcessId: " + process2.Id.ToString() + Environment.NewLine + "ProcessName: " + process2.ProcessName + Environment.NewLine + "MainModule: " + process2.MainModule.FileName + Environment.NewLine + "HandleCount: " + process2.HandleCount.ToString() + Environment.NewLine + "PrivateMemory: " + process2.PrivateMemorySize64.ToString() + Environment.NewLine + "VirtualMemory: " + process2.VirtualMemorySize64.ToString() + Environment.NewLine;
+						this.label1.Text = ((selectedProcess.HandleCount > 9500) ? ("＜＜そろそろ再起動しますよ＞＞" + Environment.NewLine) : "") + "ProcessId: " + selectedProcess.Id.ToString() + Environment.NewLine + "ProcessName: " + selectedProcess.ProcessName + Environment.NewLine + "MainModule: " + selectedProcess.MainModule.FileName + Environment.NewLine + "HandleCount: " + selectedProcess.HandleCount.ToString() + Environment.NewLine + "PrivateMemory: " + selectedProcess.PrivateMemorySize64.ToString() + Environment.NewLine + "VirtualMemory: " + selectedProcess.VirtualMemorySize64.ToString() + Environment.NewLine;
 						// Above 10000 handles the selected process is restarted automatically; the
 						// label warns earlier, from 9501.
-						if (process2.HandleCount > 10000)
+						if (selectedProcess.HandleCount > 10000)
 						{
 							this.button1_Click(sender, e);
 						}
@@ -193,10 +193,10 @@ namespace ZeroSeg
 			this.listBox1.Items.Clear();
 			this.label1.Text = "";
 			this.button1.Enabled = false;
-			Process[] array = (from p in Process.GetProcesses()
+			Process[] selectedProcesses = (from p in Process.GetProcesses()
 			where p.Id.ToString() == selected
 			select p).ToArray<Process>();
-			foreach (Process process in array)
+			foreach (Process process in selectedProcesses)
 			{
 				// The file name and start credentials are read before Kill, while the process is
 				// still running.
@@ -205,12 +205,12 @@ namespace ZeroSeg
 				SecureString password = process.StartInfo.Password;
 				string domain = process.StartInfo.Domain;
 				process.Kill();
-				int num = 0;
+				int counter = 0;
 				while (!process.HasExited)
 				{
 					// The counter is raised twice per pass, so about 51 waits of 100 ms, roughly 5
 					// seconds, pass before the restart is given up and the balloon is shown.
-					if (num++ > 100)
+					if (counter++ > 100)
 					{
 						(from s in ServiceController.GetDevices()
 						where s.DisplayName == "GVSC200"
@@ -220,7 +220,7 @@ namespace ZeroSeg
 						return;
 					}
 					Thread.Sleep(100);
-					num++;
+					counter++;
 				}
 				// With no user name the program is started as the current user; otherwise it is
 				// started with the saved credentials.
