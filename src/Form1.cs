@@ -119,10 +119,7 @@ namespace ZeroSeg
 				{
 					// The selection is remembered by process id, the text before the first ':', so it
 					// survives the list being rebuilt below.
-					string selected = (this.listBox1.SelectedIndex >= 0) ? this.listBox1.SelectedItem.ToString().Split(new char[]
-					{
-						':'
-					})[0] : null;
+					string selected = (this.listBox1.SelectedIndex >= 0) ? this.listBox1.SelectedItem.ToString().Split(':')[0] : null;
 					this.listBox1.Items.Clear();
 					foreach (Process process in viewers)
 					{
@@ -132,10 +129,7 @@ namespace ZeroSeg
 					int selectedIndex = -1;
 					foreach (object item in this.listBox1.Items)
 					{
-						if (item.ToString().Split(new char[]
-						{
-							':'
-						})[0] == selected)
+						if (item.ToString().Split(':')[0] == selected)
 						{
 							selectedIndex = index;
 						}
@@ -152,10 +146,7 @@ namespace ZeroSeg
 					// Only the first process whose id matches the selected item is shown; the break
 					// ends the loop after it.
 					foreach (Process selectedProcess in from p in viewers
-					where p.Id.ToString() == this.listBox1.SelectedItem.ToString().Split(new char[]
-					{
-						':'
-					})[0]
+					where p.Id.ToString() == this.listBox1.SelectedItem.ToString().Split(':')[0]
 					select p)
 					{
 						this.label1.Text = ((selectedProcess.HandleCount > 9500) ? ("＜＜そろそろ再起動しますよ＞＞" + Environment.NewLine) : "") + "ProcessId: " + selectedProcess.Id.ToString() + Environment.NewLine + "ProcessName: " + selectedProcess.ProcessName + Environment.NewLine + "MainModule: " + selectedProcess.MainModule.FileName + Environment.NewLine + "HandleCount: " + selectedProcess.HandleCount.ToString() + Environment.NewLine + "PrivateMemory: " + selectedProcess.PrivateMemorySize64.ToString() + Environment.NewLine + "VirtualMemory: " + selectedProcess.VirtualMemorySize64.ToString() + Environment.NewLine;
@@ -186,10 +177,7 @@ namespace ZeroSeg
 		{
 			// Read the selected id before the list is cleared, because clearing drops the
 			// selection.
-			string selected = (this.listBox1.SelectedIndex >= 0) ? this.listBox1.SelectedItem.ToString().Split(new char[]
-			{
-				':'
-			})[0] : null;
+			string selected = (this.listBox1.SelectedIndex >= 0) ? this.listBox1.SelectedItem.ToString().Split(':')[0] : null;
 			this.listBox1.Items.Clear();
 			this.label1.Text = "";
 			this.button1.Enabled = false;
