@@ -111,8 +111,7 @@ namespace ZeroSeg
 			this.timer1.Enabled = false;
 			try
 			{
-				Process[] processes = Process.GetProcessesByName("OneSegPc");
-				Process[] viewers = (from p in processes
+				Process[] viewers = (from p in Process.GetProcessesByName("OneSegPc")
 				where p.ProcessName == "OneSegPc"
 				select p).ToArray<Process>();
 				if (viewers.Count<Process>() > 0)
